@@ -21,9 +21,10 @@ namespace CrashUploader.Server
             // Symbol upload is not configured, so the uploader gets a null symbol sender even when
             // CommitSymbols is set.
             ISymbolSender symbolSender = null;
-            // Dumps always go to the fixed storage account and folder from the constants above,
-            // whatever options were parsed.
-            IDumpSender dumpSender = new DumpSender(AzureConnectionString, AzureTargetFolder);
+            // Dumps go to the folder from the constant above, in the storage account that
+            // AZURE_STORAGE_CONNECTION_STRING names, else in the fixed one above.
+            string connectionString = Environment.GetEnvironmentVariable("AZURE_STORAGE_CONNECTION_STRING") ?? AzureConnectionString;
+            IDumpSender dumpSender = new DumpSender(connectionString, AzureTargetFolder);
             ICrashUploader uploader = new Uploader(arguments.ReportFolder, arguments.DumpServer, arguments.AutoReport, arguments.CommitSymbols, symbolSender, dumpSender);
             uploader.Run();
         }

@@ -80,7 +80,7 @@ namespace CrashUploader.Base.Cmd
         string reportDate = NameElements[0];
         // The folder time is written as hh.mm.ss, so the dots become colons to match the HH:mm:ss
         // pattern.
-        string reportTime = NameElements[1].Replace('.', ':');
+        string reportTime = NameElements[1].Substring(0, 8).Replace('.', ':');
         string reportDateTime = reportDate + " " + reportTime; 
         System.Globalization.CultureInfo provider = System.Globalization.CultureInfo.InvariantCulture;
         // The date and time come from the first two underscore-separated parts of the name. If

@@ -1,0 +1,9 @@
+namespace CrashUploader.Base
+{
+  public interface ICrashUploader
+  {
+    void Run();
+    void LogInfo(string InfoStr);
+    void LogError(string ErrorStr);
+  }
+}

@@ -1,0 +1,8 @@
+namespace CrashUploader.Base
+{
+  public interface ISymbolSender
+  {
+    void Initialize(ICrashUploader uploader);
+    bool SendSymbols();
+  }
+}
