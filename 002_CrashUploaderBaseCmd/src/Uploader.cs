@@ -170,10 +170,10 @@ namespace CrashUploader.Base.Cmd
         return;
       }
       
-      // 2 GiB is 2 * 1024^3 = 2147483648 bytes. This space is checked on the drive of the working
-      // directory, not the drive of the report.
+      // 2 GiB is 2 * 1024^3 = 2147483648 bytes. This space is checked on the drive that holds the
+      // crashes folder, where the archive is written.
       long MinimumDiskSpaceAvailable = 2L * 1024 * 1024 * 1024;
-      if (!Utils.IsDiskSpaceAvailable(Path.GetPathRoot(Environment.CurrentDirectory), MinimumDiskSpaceAvailable))
+      if (!Utils.IsDiskSpaceAvailable(CrashesFolderPath, MinimumDiskSpaceAvailable))
       {
         ShowError("Dont have enough disk space. Wont be able to compress report.");
         return;
