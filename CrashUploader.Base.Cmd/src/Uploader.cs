@@ -50,8 +50,8 @@ namespace CrashUploader.Base.Cmd
       executableFolder = reportInfo.Parent.Parent.FullName;
       LogInfo("Executable folder = " + executableFolder);
       
-      // The senders are initialized before the log file exists, so anything logged up to line 63
-      // is not written, because LogFile is still null.
+      // The senders are initialized before the log file exists, so anything logged before it is
+      // opened below is not written, because LogFile is still null.
       _symbolSender?.Initialize(this);
       _dumpSender.Initialize(this);
 
@@ -82,10 +82,9 @@ namespace CrashUploader.Base.Cmd
         // pattern.
         string reportTime = NameElements[1].Substring(0, 8).Replace('.', ':');
         string reportDateTime = reportDate + " " + reportTime; 
-        System.Globalization.CultureInfo provider = System.Globalization.CultureInfo.InvariantCulture;
         // The date and time come from the first two underscore-separated parts of the name. If
         // parsing fails, ReportDate stays DateTime.MinValue and the constructor still completes.
-        ReportDate = DateTime.ParseExact(reportDateTime, "yyyy-MM-dd HH:mm:ss",  provider);
+        ReportDate = DateTime.ParseExact(reportDateTime, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
       }catch (Exception e)
       {
         ShowError("Cannot parse date time from file name." + e.Message);
@@ -134,8 +133,8 @@ namespace CrashUploader.Base.Cmd
       {
         if (LogFile != null)
         {
-          string timeStampedInfoStr = "[" + DateTime.Now.ToString() + "][ERROR]: " + ErrorStr;
-          LogFile.WriteLine(timeStampedInfoStr);
+          string timeStampedErrorStr = "[" + DateTime.Now.ToString() + "][ERROR]: " + ErrorStr;
+          LogFile.WriteLine(timeStampedErrorStr);
         }
       }
     }
@@ -154,11 +153,9 @@ namespace CrashUploader.Base.Cmd
       }
 
       DirectoryInfo reportInfo = new DirectoryInfo(reportFolder);
-      string UsersFolderPath = reportInfo.Parent.Name;
       string CrashesFolderPath = reportInfo.Parent.FullName;
       string CrashFolderName = reportInfo.Name;
       string CrashFolderPath = reportInfo.FullName;
-      string AllCrashesFolder = reportInfo.Parent.Parent.FullName;
       // The archive sits beside the report folder. For a folder X, it is X_ followed by the 32 hex
       // digits of MachineId (the "N" format has no hyphens), then .zip.
       string CompressedFilePath = Path.Combine(CrashesFolderPath, CrashFolderName) + "_" + MachineId.ToString("N") + ".zip";
