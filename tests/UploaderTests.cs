@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
+using CrashUploader.Base;
 using CrashUploader.Base.Azure;
 using CrashUploader.Base.Cmd;
 using Ionic.Zip;
@@ -75,7 +76,7 @@ public class UploaderTests : IDisposable
     string big = MakeReport("2026-12-13_10.20.31.Crash.big");
     using (FileStream dump = File.Create(Path.Combine(big, "big.dmp")))
     {
-      dump.SetLength(2L * 1024 * 1024 * 1024 + 1);
+      dump.SetLength(Utils.MaxReportSize + 1);
     }
     Assert.Contains("[ERROR]: Report folder too big to send.", Run(null, "--ReportFolder", big).Item2);
     Assert.Equal(new[] { big }, Directory.GetFileSystemEntries(Path.Combine(_base, "Crashes")));
