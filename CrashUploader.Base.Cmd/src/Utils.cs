@@ -29,9 +29,9 @@ namespace CrashUploader.Base
       return size <= MaxReportSize;
     }
 
-    public static bool IsDiskSpaceAvailable(string drive, long bytes)
+    public static bool IsDiskSpaceAvailable(string folder, long bytes)
     {
-      return new DriveInfo(drive).AvailableFreeSpace >= bytes;
+      return new DriveInfo(folder).AvailableFreeSpace >= bytes;
     }
   }
 }
